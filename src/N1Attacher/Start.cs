@@ -42,40 +42,22 @@ namespace N1Attacher
 				switch (_sAction)
 				{
 					case "upload":
-						PostMessage(a.UploadSimple());
-
+						{
+							bool bCompressed, bEncrypted;
+							if (GetModeFromName(out bCompressed, out bEncrypted))
+								PostMessage(a.Upload(bCompressed, bEncrypted));
+							else
+								PostMessage(a.UploadSimple());
+						}
 						break;
 
 					case "download":
 						{
-							// The download mode comes from the last two characters of the object
-							// name: "zx" gives (true, true), "x" gives (false, true), "z" gives
-							// (true, false), and anything else uses DownloadSimple. A name shorter
-							// than two characters throws here.
-							string sEnd1Char = _sNameInContainer.Substring(_sNameInContainer.Length - 1, 1).ToLower();
-							string sEnd2Char = _sNameInContainer.Substring(_sNameInContainer.Length - 2, 1).ToLower();
-							if (sEnd1Char == "x")
-							{
-								if (sEnd2Char == "z")
-								{
-									PostMessage(a.Download(true, true));
-								}
-								else
-								{
-									PostMessage(a.Download(false, true));
-								}
-							}
+							bool bCompressed, bEncrypted;
+							if (GetModeFromName(out bCompressed, out bEncrypted))
+								PostMessage(a.Download(bCompressed, bEncrypted));
 							else
-							{
-								if (sEnd1Char == "z")
-								{
-									PostMessage(a.Download(true, false));
-								}
-								else
-								{
-									PostMessage(a.DownloadSimple());
-								}
-							}
+								PostMessage(a.DownloadSimple());
 						}
 						break;
 
@@ -96,6 +78,20 @@ namespace N1Attacher
 						break;
 				}
 			}
+		}
+		/// <summary>
+		/// Upload and download take their mode from the last two characters of the object name:
+		/// "zx" is compressed and encrypted, "x" encrypted, "z" compressed. A one-character name
+		/// takes the rule by that character alone. Returns false for anything else (the simple mode).
+		/// </summary>
+		private static bool GetModeFromName(out bool bCompressed, out bool bEncrypted)
+		{
+			string sName = (_sNameInContainer ?? "").ToLower();
+			string sEnd1Char = sName.Length > 0 ? sName.Substring(sName.Length - 1, 1) : "";
+			string sEnd2Char = sName.Length > 1 ? sName.Substring(sName.Length - 2, 1) : "";
+			bEncrypted = (sEnd1Char == "x");
+			bCompressed = (sEnd1Char == "z") || (bEncrypted && sEnd2Char == "z");
+			return bCompressed || bEncrypted;
 		}
 		private static void ReturnHelpMessage()
 		{

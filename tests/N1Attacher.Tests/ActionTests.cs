@@ -123,5 +123,37 @@ namespace N1Attacher.Tests
                 _run.Start("134502", "delete", "primary", "report.pdf"));
             Assert.Contains("failed with error: Container 'docs' does not exist", _run.Start("134502", "list", "docs"));
         }
+        [Theory]
+        [InlineData("report.ZX")]
+        [InlineData("report.x")]
+        [InlineData("report.z")]
+        public void UploadAndDownloadTakeTheModeFromTheNameEnding(string sName)
+        {
+            string sPrim = _run.Container("primary");
+            string sLocal = _run.LocalFile("report.pdf", Content);
+
+            Assert.Equal("42.31,N1,134502\n\n", _run.Start("134502", "upload", "primary", sName, sLocal));
+            byte[] abStored = File.ReadAllBytes(Path.Combine(sPrim, sName));
+            if (sName.ToLower().EndsWith("x"))
+                Assert.NotEqual(Content, abStored);
+            File.Delete(sLocal);
+
+            Assert.Equal("42.31,N1,134502\n\n", _run.Start("134502", "download", "primary", sName, sLocal));
+            Assert.Equal(Content, File.ReadAllBytes(sLocal));
+        }
+
+        [Fact]
+        public void ShortNamesTakeTheRuleByTheirLastCharacter()
+        {
+            string sPrim = _run.Container("primary");
+            string sLocal = _run.LocalFile("report.pdf", Content);
+
+            Assert.Equal("42.31,N1,134502\n\n", _run.Start("134502", "upload", "primary", "x", sLocal));
+            Assert.NotEqual(Content, File.ReadAllBytes(Path.Combine(sPrim, "x")));
+            Assert.Equal("42.31,N1,134502\n\n", _run.Start("134502", "download", "primary", "x", _run.LocalPath("back.pdf")));
+            Assert.Equal(Content, File.ReadAllBytes(_run.LocalPath("back.pdf")));
+
+            Assert.Contains("to primary cloud server failed with error: Object name is empty", _run.Start("134502", "upload", "primary", "", sLocal));
+        }
     }
 }
