@@ -64,8 +64,6 @@ namespace Rackspace.Cloudfiles
         public CF_Container(Connection connection, Client client, string containerName)
         {
             string sStore = ((CF_Connection)connection).StorePath;
-            if (sStore == null)
-                throw new InvalidOperationException("The connection is not authenticated");
             if (string.IsNullOrEmpty(containerName))
                 throw new ArgumentException("Container name is empty");
             _sName = containerName;
