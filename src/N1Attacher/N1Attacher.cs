@@ -74,7 +74,8 @@ namespace N1Attacher
         const string CF_USER_HOST_BACK = "YOUR_CLOUDFILES_USER";
         const string CF_KEY_BACK = "YOUR_CLOUDFILES_API_KEY";
 
-        const string ENCRYPTION_KEY = "CHANGEME";
+        // Eight characters, set by the user: the files stored encrypted can be read only with it.
+        static readonly string ENCRYPTION_KEY = Environment.GetEnvironmentVariable("N1ATTACHER_ENCRYPTION_KEY");
 
         private string _sContainerPrim = null;
         private string _sContainerBack = null;

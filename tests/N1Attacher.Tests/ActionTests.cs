@@ -134,9 +134,15 @@ namespace N1Attacher.Tests
 
             Assert.Equal("42.31,N1,134502\n\n", _run.Start("134502", "upload", "primary", sName, sLocal));
             byte[] abStored = File.ReadAllBytes(Path.Combine(sPrim, sName));
-            if (sName.ToLower().EndsWith("x"))
-                Assert.NotEqual(Content, abStored);
             File.Delete(sLocal);
+            if (sName.ToLower().EndsWith("x"))
+            {
+                Assert.NotEqual(Content, abStored);
+                string sKey = _run.EncryptionKey;
+                _run.EncryptionKey = "other-k1";
+                Assert.Contains("Decrypting of existing file named", _run.Start("134502", "download", "primary", sName, sLocal));
+                _run.EncryptionKey = sKey;
+            }
 
             Assert.Equal("42.31,N1,134502\n\n", _run.Start("134502", "download", "primary", sName, sLocal));
             Assert.Equal(Content, File.ReadAllBytes(sLocal));

@@ -22,6 +22,7 @@ namespace N1Attacher.Tests
 
         public string Home => Path.Combine(_sRoot, "home");
         public string Store { get; set; }
+        public string EncryptionKey { get; set; } = "k3y-0001";
         public string ResultFolder => Path.Combine(Home, ".local", "share", "Temp", "N1Attach");
 
         public string Start(params string[] args) => StartProgram("N1Attacher", args);
@@ -36,6 +37,7 @@ namespace N1Attacher.Tests
             psi.Environment["HOME"] = Home;
             psi.Environment["TMPDIR"] = Path.Combine(Home, ".local", "share", "Temp");
             psi.Environment["CLOUDFILES_STORE"] = Store;
+            psi.Environment["N1ATTACHER_ENCRYPTION_KEY"] = EncryptionKey;
             psi.Environment.Remove("XDG_DATA_HOME");
             using (Process p = Process.Start(psi))
             {
