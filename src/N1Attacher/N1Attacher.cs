@@ -674,18 +674,20 @@ namespace N1Attacher
             FileInfo fi = new FileInfo(fileToEncrypt);
             UnicodeEncoding encoder = new UnicodeEncoding();
             byte[] secretKey = encoder.GetBytes(ENCRYPTION_KEY);
-            FileStream fsCrypt = new FileStream(outFile, FileMode.Create);
             RijndaelManaged RMCrypto = new RijndaelManaged();
-            CryptoStream cs = new CryptoStream(fsCrypt,
+            using (FileStream fsCrypt = new FileStream(outFile, FileMode.Create))
+            using (CryptoStream cs = new CryptoStream(fsCrypt,
                 RMCrypto.CreateEncryptor(secretKey, secretKey),
-                CryptoStreamMode.Write);
-            FileStream fsIn = new FileStream(fileToEncrypt, FileMode.Open);
-            int data;
-            while ((data = fsIn.ReadByte()) != -1)
-                cs.WriteByte((byte)data);
-            fsIn.Close();
-            cs.Close();
-            fsCrypt.Close();
+                CryptoStreamMode.Write))
+            using (FileStream fsIn = new FileStream(fileToEncrypt, FileMode.Open))
+            {
+                int data;
+                while ((data = fsIn.ReadByte()) != -1)
+                    cs.WriteByte((byte)data);
+                fsIn.Close();
+                cs.Close();
+                fsCrypt.Close();
+            }
         }
 
         private void DecryptFile(string sPathDecrypted)
@@ -694,19 +696,20 @@ namespace N1Attacher
             string fileToDecrypt = TempFileEncrypted;
             UnicodeEncoding encoder = new UnicodeEncoding();
             byte[] secretKey = encoder.GetBytes(ENCRYPTION_KEY);
-            FileStream fsCrypt = null;
-            fsCrypt = new FileStream(fileToDecrypt, FileMode.Open, FileAccess.Read);
             RijndaelManaged RMCrypto = new RijndaelManaged();
-            CryptoStream cs = new CryptoStream(fsCrypt,
+            using (FileStream fsCrypt = new FileStream(fileToDecrypt, FileMode.Open, FileAccess.Read))
+            using (CryptoStream cs = new CryptoStream(fsCrypt,
                 RMCrypto.CreateDecryptor(secretKey, secretKey),
-                CryptoStreamMode.Read);
-            FileStream fsOut = new FileStream(sPathDecrypted, FileMode.Create);
-            int data;
-            while ((data = cs.ReadByte()) != -1)
-                fsOut.WriteByte((byte)data);
-            fsOut.Close();
-            cs.Close();
-            fsCrypt.Close();
+                CryptoStreamMode.Read))
+            using (FileStream fsOut = new FileStream(sPathDecrypted, FileMode.Create))
+            {
+                int data;
+                while ((data = cs.ReadByte()) != -1)
+                    fsOut.WriteByte((byte)data);
+                fsOut.Close();
+                cs.Close();
+                fsCrypt.Close();
+            }
         }
 
         private string TempFileZip
