@@ -132,7 +132,7 @@ namespace N1Attacher
                 sProblems = "Authentication (" + ePrimOrBack.ToString() + ") for Upload of '" + _sLocalFilePath + "' failed with error: " + ex.Message;
                 connOut = null;
                 clientOut = null;
-                return false; ;
+                return false;
             }
         }
 
@@ -219,7 +219,6 @@ namespace N1Attacher
             if (!GetConnection(out connectionBack, out clientBack, eePrimOrBack.Back, out sProblems))
                 return sProblems;
 
-            string sFullPath = this._sLocalFilePath;
             try
             {
                 if (File.Exists(_sLocalFilePath))
@@ -635,7 +634,6 @@ namespace N1Attacher
                 File.Delete(_sLocalFilePath);
             }
 
-            FileInfo fi = new FileInfo(outFile);
             FileInfo fiDecompress = new FileInfo(fileToDecompress);
             if (IsAlreadyCompressed)
             {
@@ -671,7 +669,6 @@ namespace N1Attacher
             else
                 fileToEncrypt = _sLocalFilePath;
             string outFile = TempFileEncrypted;
-            FileInfo fi = new FileInfo(fileToEncrypt);
             UnicodeEncoding encoder = new UnicodeEncoding();
             byte[] secretKey = encoder.GetBytes(ENCRYPTION_KEY);
             RijndaelManaged RMCrypto = new RijndaelManaged();
