@@ -245,7 +245,6 @@ namespace N1Attacher
         {
 
             string sErr;
-            Exception exc;
 
             try
             {
@@ -302,8 +301,7 @@ namespace N1Attacher
             }
             catch (Exception ex)
             {
-                exc = ex;
-                return "Download of file named '" + _sLocalFilePath + "' failed with error: " + exc.Message;
+                return "Download of file named '" + _sLocalFilePath + "' failed with error: " + ex.Message;
             }
 
             if (bEncrypted)
@@ -314,8 +312,7 @@ namespace N1Attacher
                 }
                 catch (Exception ex)
                 {
-                    exc = ex;
-                    return "Decrypting of existing file named '" + sPathDecrypt + "' failed with error: " + exc.Message;
+                    return "Decrypting of existing file named '" + sPathDecrypt + "' failed with error: " + ex.Message;
                 }
             }
             if (bCompressed)
@@ -326,8 +323,7 @@ namespace N1Attacher
                 }
                 catch (Exception ex)
                 {
-                    exc = ex;
-                    return "Expanding of existing file named '" + _sLocalFilePath + "' failed with error: " + exc.Message;
+                    return "Expanding of existing file named '" + _sLocalFilePath + "' failed with error: " + ex.Message;
                 }
             }
             return null;
