@@ -575,7 +575,7 @@ namespace N1Attacher
 
             if (IsAlreadyCompressed)
             {
-                System.IO.File.Copy(fileToCompress, fileToCreate);
+                File.Copy(fileToCompress, fileToCreate);
             }
             else
             {

@@ -136,7 +136,7 @@ namespace N1Attacher
 			// against the timestamp it sent, for example "42.31,N1,134502".
 			if (_sTimeStamp != null)
             {
-                sw.WriteLine(_sVersion + "," + Start._sN1orBRIMEBEX  + "," + _sTimeStamp);
+                sw.WriteLine(_sVersion + "," + _sN1orBRIMEBEX + "," + _sTimeStamp);
 			}
 			sw.WriteLine(sMsg);
 			sw.Close();
